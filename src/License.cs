@@ -64,7 +64,8 @@ namespace Bratetec.Web.Maps.VE.Licensing {
             string expired = null;
 
             string render = GetLicenseData(type);
-            ret = new DeveloperLicense(type, render);
+            if (!string.IsNullOrEmpty(render))
+                ret = new DeveloperLicense(type, render);
             if (ret != null) {
                 if (ret.IsTrial) {
                     // A trial stays valid through its expiration day; it is rejected only once
